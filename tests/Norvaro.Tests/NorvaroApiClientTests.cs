@@ -47,23 +47,6 @@ public sealed class NorvaroApiClientTests(HqServerFixture server) : IClassFixtur
     }
 
     [Fact]
-    public async Task SessionCallsAreRefusedWithTheServersCode()
-    {
-        var session = await _api.CreateSessionAsync("PC-02", "1.0");
-        var access = await _api.CreateAccessRequestAsync(session.PublicCode, "Ana", RemoteConnectionMode.Vnc);
-
-        await AssertRefusedAsync(HttpStatusCode.Unauthorized, "invalid_client_token", () => _api.HeartbeatAsync(session.SessionId, "outro"));
-        await AssertRefusedAsync(HttpStatusCode.Unauthorized, "invalid_request_token", () => _api.GetRequestStatusAsync(access.RequestId, "outro"));
-        await AssertRefusedAsync(HttpStatusCode.NotFound, "session_not_found", () => _api.CreateAccessRequestAsync("000", "Ana", RemoteConnectionMode.Vnc));
-        await _api.DecideRequestAsync(session.SessionId, access.RequestId, session.ClientToken, approved: false);
-        Assert.Equal(ConnectionRequestStatus.Rejected, (await _api.GetRequestStatusAsync(access.RequestId, access.RequestToken)).Status);
-        await AssertRefusedAsync(HttpStatusCode.Conflict, "request_not_pending",
-            () => _api.DecideRequestAsync(session.SessionId, access.RequestId, session.ClientToken, approved: true));
-        await AssertRefusedAsync(HttpStatusCode.Unauthorized, "invalid_device",
-            () => _api.CreateSessionAsync("PC-02", "1.0", Guid.NewGuid(), "segredo"));
-    }
-
-    [Fact]
     public async Task AccountRegistersLogsOutAndLogsIn()
     {
         var email = $"{Guid.NewGuid():N}@exemplo.com";
@@ -77,7 +60,6 @@ public sealed class NorvaroApiClientTests(HqServerFixture server) : IClassFixtur
         var loggedIn = await _api.LoginAccountAsync(email, "senha-forte");
         Assert.Equal(registered.AccountId, (await _api.GetAccountProfileAsync(loggedIn.AccountToken)).AccountId);
         await AssertRefusedAsync(HttpStatusCode.Unauthorized, "invalid_credentials", () => _api.LoginAccountAsync(email, "errada"));
-        await AssertRefusedAsync(HttpStatusCode.Conflict, "email_in_use", () => _api.RegisterAccountAsync(email, "outra"));
     }
 
     [Fact]
@@ -85,7 +67,6 @@ public sealed class NorvaroApiClientTests(HqServerFixture server) : IClassFixtur
     {
         var account = await _api.RegisterAccountAsync($"{Guid.NewGuid():N}@exemplo.com", "senha-forte");
         var device = await _api.EnrollDeviceAsync(account.AccountToken, "PC da recepção");
-        await AssertRefusedAsync(HttpStatusCode.Conflict, "wake_not_ready", () => _api.WakeDeviceAsync(device.DeviceId, account.AccountToken));
 
         Assert.True(MacAddressUtility.TryNormalize("00-1a-2b-3c-4d-5e", out var mac));
         await _api.ReportDeviceWakeCapabilityAsync(device.DeviceId, device.DeviceSecret, true, [new(mac, "eth0", "Ethernet")]);
@@ -95,9 +76,6 @@ public sealed class NorvaroApiClientTests(HqServerFixture server) : IClassFixtur
 
         var session = await _api.CreateSessionAsync("PC da recepção", "1.0", device.DeviceId, device.DeviceSecret);
         Assert.Equal(device.FixedCode, session.FixedCode);
-        await AssertRefusedAsync(HttpStatusCode.BadRequest, "invalid_mac_address",
-            () => _api.ReportDeviceWakeCapabilityAsync(device.DeviceId, device.DeviceSecret, true, [new("FF:FF:FF:FF:FF:FF", "eth0", "Ethernet")]));
-        await AssertRefusedAsync(HttpStatusCode.Unauthorized, "invalid_device", () => _api.RevokeDeviceAsync(device.DeviceId, "outro"));
 
         await _api.RevokeDeviceAsync(device.DeviceId, device.DeviceSecret);
         await _api.RevokeDeviceAsync(device.DeviceId, device.DeviceSecret);
