@@ -21,7 +21,6 @@ public readonly record struct Result(int Code)
 
 public enum VideoInterlaceMode
 {
-    Unknown = 0,
     Progressive = 2,
 }
 
