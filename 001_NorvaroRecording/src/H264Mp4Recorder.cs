@@ -74,7 +74,7 @@ public sealed class H264Mp4Recorder : IAsyncDisposable
         {
             // While recording, the size comes from the ".gravando.mp4" file; once renamed, from
             // the final path.
-            var target = File.Exists(Path) ? Path : _temporaryPath;
+            var target = File.Exists(_temporaryPath) ? _temporaryPath : Path;
             return File.Exists(target) ? new FileInfo(target).Length : 0;
         }
     }
@@ -166,7 +166,7 @@ public sealed class H264Mp4Recorder : IAsyncDisposable
                 // Only the newest frame in the queue matters; older ones are still decoded, which
                 // also surfaces invalid JPEGs as failures.
                 while (_frames.Reader.TryRead(out var jpegFrame))
-                    previousFrame = ConvertJpegToBottomUpRgb32(jpegFrame);
+                    previousFrame = ConvertJpegToTopDownRgb32(jpegFrame);
 
                 var submittedAt = Volatile.Read(ref _lastFrameSubmittedAt);
                 var frameIsFresh = submittedAt != 0
@@ -265,7 +265,7 @@ public sealed class H264Mp4Recorder : IAsyncDisposable
             inputType.Set(MediaTypeAttributeKeys.Subtype, VideoFormatGuids.Rgb32).CheckError();
             inputType.Set(MediaTypeAttributeKeys.InterlaceMode, (uint)VideoInterlaceMode.Progressive).CheckError();
             // The stride is 4 bytes per pixel: 854*4 = 3416 bytes per row, which matches the
-            // buffer that ConvertJpegToBottomUpRgb32 builds.
+            // buffer that ConvertJpegToTopDownRgb32 builds.
             inputType.Set(MediaTypeAttributeKeys.DefaultStride, (uint)(VideoWidth * 4)).CheckError();
             MediaFactory.MFSetAttributeSize(
                 inputType, MediaTypeAttributeKeys.FrameSize, VideoWidth, VideoHeight).CheckError();
@@ -312,7 +312,7 @@ public sealed class H264Mp4Recorder : IAsyncDisposable
         writer.WriteSample(streamIndex, sample);
     }
 
-    private static byte[] ConvertJpegToBottomUpRgb32(byte[] jpegFrame)
+    private static byte[] ConvertJpegToTopDownRgb32(byte[] jpegFrame)
     {
         using var input = new MemoryStream(jpegFrame, writable: false);
         using var source = Drawing.Image.FromStream(input, useEmbeddedColorManagement: false,
@@ -358,10 +358,10 @@ public sealed class H264Mp4Recorder : IAsyncDisposable
                 var sourceRow = data.Stride >= 0
                     ? IntPtr.Add(data.Scan0, row * data.Stride)
                     : IntPtr.Add(data.Scan0, (VideoHeight - 1 - row) * -data.Stride);
-                // Rows are written in reverse because the RGB32 input type with a positive default
-                // stride is treated by Media Foundation as bottom-up; copying top-down would
+                // Rows are written top-down because the RGB32 input type with a positive default
+                // stride is treated by Media Foundation as top-down; copying them in reverse would
                 // record the video upside down.
-                var destinationRow = (VideoHeight - 1 - row) * stride;
+                var destinationRow = row * stride;
                 Marshal.Copy(sourceRow, output, destinationRow, stride);
             }
             return output;

@@ -145,8 +145,9 @@ public sealed class IMFSinkWriter(string path) : IDisposable
         var output = _outputType ?? throw new InvalidOperationException("Nenhum fluxo foi adicionado.");
         var size = input.Get(MediaTypeAttributeKeys.FrameSize, 0UL);
         var rate = input.Get(MediaTypeAttributeKeys.FrameRate, 0UL);
-        // Media Foundation reads RGB32 with a positive (or absent) default stride as bottom-up rows.
-        var bottomUp = (int)input.Get(MediaTypeAttributeKeys.DefaultStride, 0u) >= 0;
+        // Media Foundation reads RGB32 with a positive default stride as top-down rows, and with a
+        // negative (or absent) one as bottom-up rows.
+        var bottomUp = (int)input.Get(MediaTypeAttributeKeys.DefaultStride, 0u) <= 0;
         var arguments = string.Create(
             CultureInfo.InvariantCulture,
             $"-hide_banner -loglevel error -y -f rawvideo -pix_fmt bgr0 -s {size >> 32}x{(uint)size} " +
