@@ -45,15 +45,24 @@ public sealed class LocalSessionArchive : IDisposable
         {
             AutoFlush = true
         };
-        _transcript.WriteLine("NORVARO · Histórico local da sessão");
-        _transcript.WriteLine($"Início: {_startedAt:dd/MM/yyyy HH:mm:ss zzz}");
-        _transcript.WriteLine($"Identificador: {requestId}");
-        _transcript.WriteLine($"Este computador: {localName} ({localRole})");
-        _transcript.WriteLine($"Participante remoto: {remoteName}");
-        _transcript.WriteLine();
-        // The metadata file is written at start with a null completedAt, so an archive exists even
-        // if the session never completes.
-        WriteMetadata(null);
+        try
+        {
+            _transcript.WriteLine("NORVARO · Histórico local da sessão");
+            _transcript.WriteLine($"Início: {_startedAt:dd/MM/yyyy HH:mm:ss zzz}");
+            _transcript.WriteLine($"Identificador: {requestId}");
+            _transcript.WriteLine($"Este computador: {localName} ({localRole})");
+            _transcript.WriteLine($"Participante remoto: {remoteName}");
+            _transcript.WriteLine();
+            // The metadata file is written at start with a null completedAt, so an archive exists
+            // even if the session never completes.
+            WriteMetadata(null);
+        }
+        catch
+        {
+            // TryCreate moves on to the next root, so the transcript must not stay open and locked.
+            _transcript.Dispose();
+            throw;
+        }
     }
 
     public Guid RequestId { get; }
