@@ -1,5 +1,3 @@
-using System.Linq;
-
 namespace Norvaro.Shared.Networking;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace Norvaro.Shared.Sessions;
 
 /// <summary>
